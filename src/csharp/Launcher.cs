@@ -639,7 +639,7 @@ class Launcher : Form
         if (released == "start")
         {
             // The game waits for a running update.
-            if (updater != null && (updater.Now == Updater.Stage.None || updater.Now == Updater.Stage.Fetching))
+            if (updater != null && (updater.Now == Updater.Stage.Checking || updater.Now == Updater.Stage.Fetching))
             {
                 note = Lang.T("Please wait: the game is being updated.");
                 return;
