@@ -66,7 +66,7 @@ class Launcher : Form
     bool fullScreen = true;
 
     // Every way to the site and the measurement of each, on a thread of its
-    // own (Measure_). routeMs holds a -1 for a route that has not answered.
+    // own (MeasureRoutes). routeMs holds a -1 for a route that has not answered.
     readonly List<Route> routes = new List<Route>();
     int routePick;                // 0 for automatic, the index in routes plus one
     int[] routeMs;
@@ -77,7 +77,7 @@ class Launcher : Form
     bool dragging;
 
     // The announcements fetched from the site, kept up to date on their own
-    // thread (Background_).
+    // thread (WatchSite).
     volatile List<NewsItem> news;
     volatile int serverState;     // 0 checking, 1 online, 2 not answering
     volatile bool closing;
@@ -115,21 +115,21 @@ class Launcher : Form
         BackColor = Color.Black;
         DoubleBuffered = true;
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-        Layout_();
+        PlaceZones();
         if (show)
         {
             // What a previous self-replacement left behind.
             try { File.Delete(Application.ExecutablePath + ".old"); } catch { }
             StartUpdate();
-            new Thread(Background_) { IsBackground = true }.Start();
-            new Thread(Measure_) { IsBackground = true }.Start();
+            new Thread(WatchSite) { IsBackground = true }.Start();
+            new Thread(MeasureRoutes) { IsBackground = true }.Start();
 
             System.Windows.Forms.Timer tick = new System.Windows.Forms.Timer();
             tick.Interval = 500;
             tick.Interval = 250;
             tick.Tick += (s, a) =>
             {
-                Layout_();         // the announcements' zones depend on how many there are
+                PlaceZones();     // the announcements' zones depend on how many there are
                 Invalidate();
                 // The new launcher arrived while this one was running: start it
                 // and leave.
@@ -229,7 +229,7 @@ class Launcher : Form
     }
 
     // Where everything stands.
-    void Layout_()
+    void PlaceZones()
     {
         zones.Clear();
         // The two splats.
@@ -610,7 +610,7 @@ class Launcher : Form
         if (routeOpen && released != "route" && !released.StartsWith("ropt"))
         {
             routeOpen = false;
-            Layout_();
+            PlaceZones();
             return;
         }
         if (released.Length == 0 || released != held) return;
@@ -618,14 +618,14 @@ class Launcher : Form
         if (released == "full") { fullScreen = !fullScreen; SaveSettings(); return; }
         if (released == "prev") { modeIndex = (modeIndex + modes.Count - 1) % modes.Count; SaveSettings(); return; }
         if (released == "next") { modeIndex = (modeIndex + 1) % modes.Count; SaveSettings(); return; }
-        if (released == "route") { routeOpen = !routeOpen; Layout_(); return; }
+        if (released == "route") { routeOpen = !routeOpen; PlaceZones(); return; }
         if (released.StartsWith("ropt"))
         {
             // ropt0 is automatic, ropt1..N the routes (zones built in order).
             routePick = int.Parse(released.Substring(4));
             routeOpen = false;
             SaveSettings();
-            Layout_();
+            PlaceZones();
             return;
         }
         if (released == "site") { OpenPage(SiteUrl); return; }
@@ -749,7 +749,7 @@ class Launcher : Form
     // The news from the site every five minutes, and whether the login server
     // answers every thirty seconds. A failed fetch keeps the last news.
 
-    void Background_()
+    void WatchSite()
     {
         try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
         int n = 0;
@@ -789,7 +789,7 @@ class Launcher : Form
 
     // The timing of every way to the site, resolved and measured on a thread
     // of its own.
-    void Measure_()
+    void MeasureRoutes()
     {
         int[] result = new int[routes.Count];
         for (int r = 0; r < routes.Count; r++)
@@ -903,7 +903,7 @@ class Launcher : Form
                 l.updater.FileDone = 35;  l.updater.FileSize = 100;
                 l.updater.TotalDone = 62; l.updater.TotalSize = 100;
             }
-            l.Layout_();
+            l.PlaceZones();
             if (args.Length >= 4 && !args[3].StartsWith("--")) l.hot = args[3];
             using (Bitmap bmp = new Bitmap(l.ClientSize.Width, l.ClientSize.Height, PixelFormat.Format32bppArgb))
             {
@@ -930,7 +930,7 @@ class Launcher : Form
         {
             // The route timings and the rows the pick offers, for tests.
             Launcher l = new Launcher(false);
-            l.Measure_();
+            l.MeasureRoutes();
             List<string> rows = new List<string>();
             for (int i = 0; i <= l.routes.Count; i++) rows.Add(l.RouteText(i));
             File.WriteAllLines(args[1], rows.ToArray());

@@ -5,7 +5,7 @@ using System.Linq;
 using Xunit;
 
 // The launcher's own window, clicked with xdotool at the centres of the zones
-// that Layout_ sets. The site stand-in (stubs/site.py) is running.
+// that PlaceZones sets. The site stand-in (stubs/site.py) is running.
 public class WindowTests
 {
     const string Next = "243 457", Full = "347 457", Start = "537 441";
