@@ -125,7 +125,6 @@ class Launcher : Form
             new Thread(MeasureRoutes) { IsBackground = true }.Start();
 
             System.Windows.Forms.Timer tick = new System.Windows.Forms.Timer();
-            tick.Interval = 500;
             tick.Interval = 250;
             tick.Tick += (s, a) =>
             {
@@ -303,8 +302,8 @@ class Launcher : Form
         g.PixelOffsetMode = PixelOffsetMode.Half;
         g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
 
-        Bitmap spot = art["background"];
-        g.DrawImage(spot, new Rectangle(0, 0, spot.Width, spot.Height));
+        Bitmap background = art["background"];
+        g.DrawImage(background, new Rectangle(0, 0, background.Width, background.Height));
 
         using (Font bold = new Font("Georgia", 9f, FontStyle.Bold))
         using (Font normal = new Font("Georgia", 10f, FontStyle.Regular))
@@ -331,11 +330,10 @@ class Launcher : Form
                              : serverState == 2 ? Lang.T("Server not answering")
                              : Lang.T("Checking the server...");
             SizeF statusSize = g.MeasureString(statusText, small);
-            Brush dotColor = new SolidBrush(serverState == 1 ? Color.FromArgb(90, 200, 90)
-                                         : serverState == 2 ? Color.FromArgb(220, 70, 60)
-                                         : Color.FromArgb(150, 150, 150));
-            try { g.FillEllipse(dotColor, ClientSize.Width - statusSize.Width - 36, 49, 8, 8); }
-            finally { if (dotColor != null) dotColor.Dispose(); }
+            using (Brush dotColor = new SolidBrush(serverState == 1 ? Color.FromArgb(90, 200, 90)
+                                                : serverState == 2 ? Color.FromArgb(220, 70, 60)
+                                                : Color.FromArgb(150, 150, 150)))
+                g.FillEllipse(dotColor, ClientSize.Width - statusSize.Width - 36, 49, 8, 8);
             Shadowed(g, statusText, small, muted, ClientSize.Width - statusSize.Width - 24, 45);
 
             // The banner, fading its second image in over it: 6.5 s on the
@@ -389,11 +387,11 @@ class Launcher : Form
                 g.DrawString("▼", small, hot == "route" ? hotRed : ink, rt.Right - 18, rt.Y + 3);
             }
             // The launcher's own message, else the updater's, shortened to fit.
-            string note2 = note.Length > 0 ? note : updater != null ? updater.Text : "";
-            while (note2.Length > 8 && g.MeasureString(note2, small).Width > 410)
-                note2 = note2.Substring(0, note2.Length - 5) + "...";
-            if (note2.Length > 0)
-                g.DrawString(note2, small,
+            string message = note.Length > 0 ? note : updater != null ? updater.Text : "";
+            while (message.Length > 8 && g.MeasureString(message, small).Width > 410)
+                message = message.Substring(0, message.Length - 5) + "...";
+            if (message.Length > 0)
+                g.DrawString(message, small,
                 updater != null && updater.Now == Updater.Stage.Failed && note.Length == 0 ? red : muted, 40, 487);
 
             // The two splats, at their own size.
@@ -529,9 +527,9 @@ class Launcher : Form
 
     void DrawSplat(Graphics g, string name, string picture, string label, Font f, Brush ink)
     {
-        Bitmap B = art[picture];
+        Bitmap image = art[picture];
         Rectangle z = zones[name];
-        Rectangle r = new Rectangle(z.X + (z.Width - B.Width) / 2, z.Y + (z.Height - B.Height) / 2, B.Width, B.Height);
+        Rectangle r = new Rectangle(z.X + (z.Width - image.Width) / 2, z.Y + (z.Height - image.Height) / 2, image.Width, image.Height);
         if (pressed == name) r.Offset(1, 2);
         using (ImageAttributes a = new ImageAttributes())
         {
@@ -541,7 +539,7 @@ class Launcher : Form
                 new float[] { press, 0, 0, 0, 0 }, new float[] { 0, press * hover, 0, 0, 0 },
                 new float[] { 0, 0, press * hover, 0, 0 }, new float[] { 0, 0, 0, 1, 0 }, new float[] { 0, 0, 0, 0, 1 } });
             a.SetColorMatrix(m);
-            g.DrawImage(B, r, 0, 0, B.Width, B.Height, GraphicsUnit.Pixel, a);
+            g.DrawImage(image, r, 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, a);
         }
         Centred(g, label, f, ink, r);
     }
@@ -667,7 +665,7 @@ class Launcher : Form
     // so the launcher cannot be made to open anything else.
     void OpenPage(string url)
     {
-        if (!url.StartsWith("https://www.game-site.example/") && url != SiteUrl) url = SiteUrl;
+        if (!url.StartsWith(SiteUrl + "/") && url != SiteUrl) url = SiteUrl;
         try { Process.Start(url); }
         catch { note = Lang.T("The web browser could not be started."); }
     }
@@ -763,7 +761,7 @@ class Launcher : Form
                     {
                         web.Encoding = Encoding.UTF8;
                         web.Headers[HttpRequestHeader.UserAgent] = "DarkedenOldschoolLauncher/2.0";
-                        news = ParseNews(web.DownloadString("https://www.game-site.example/news.json"));
+                        news = ParseNews(web.DownloadString(SiteUrl + "/news.json"));
                         newsError = "";
                     }
                 }
@@ -799,7 +797,7 @@ class Launcher : Form
             {
                 IPAddress ip = null;
                 foreach (IPAddress a in Dns.GetHostAddresses(routes[r].Host.Length > 0 ? routes[r].Host : LiveHost))
-                    if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) { ip = a; break; }
+                    if (a.AddressFamily == AddressFamily.InterNetwork) { ip = a; break; }
                 if (ip == null) continue;
                 List<int> times = new List<int>();
                 int misses = 0;
@@ -922,8 +920,7 @@ class Launcher : Form
             Updater u = new Updater(args[1], "DarkEden Launcher.exe");
             u.SetBase(args[2]);
             u.Run();
-            string first = args[3];
-            File.WriteAllLines(first, new string[] { u.Now.ToString(), u.Text, "version=" + u.Version, "new launcher=" + (u.NewLauncher ?? "") });
+            File.WriteAllLines(args[3], new string[] { u.Now.ToString(), u.Text, "version=" + u.Version, "new launcher=" + (u.NewLauncher ?? "") });
             return;
         }
         if (args.Length >= 2 && args[0] == "--measure")
